@@ -1,0 +1,200 @@
+using System;
+using BelneVel.KRCModel;
+using BelneVel.KRCModel.Robot;
+using Robot = BelneVel.KRCModel.Robot;
+using Interpreter = BelneVel.KRCModel.Robot.Interpreter;
+using Commands = BelneVel.KRCModel.Commands;
+
+namespace BelneVel.KrcRobotLogic
+{
+	/// <summary>
+	/// Keeps the enabled and checked state of this plug-in's menu commands in step with the
+	/// operating mode and the state of the submit and robot interpreters. Each handler caches the
+	/// new value and then recomputes only the command groups that depend on it.
+	/// </summary>
+	class CommandStateManager
+	{
+		IKRCModel krcModel;
+		IRobot robot;
+        OperationModes currentModeOp;
+        BelneVel.KRCModel.Robot.Interpreter.ProStates currentProState0;
+        BelneVel.KRCModel.Robot.Interpreter.ProStates currentProState1;
+		
+		internal CommandStateManager(IKRCModel krcModel, IRobot robot)
+		{
+			this.krcModel = krcModel;
+			this.robot = robot;
+			
+            robot.ModeOperationChanged += new ModeOperationChangedEventHandler(OnModeOPChanged);
+			// The submit interpreter's state is cached as currentProState0 and the robot
+			// interpreter's as currentProState1.
+			robot.Interpreters[Interpreter.InterpreterTypes.Submit].ProgramStateChanged += new Interpreter.ProgramStateChangedEventHandler(OnProgramState0Changed);
+			robot.Interpreters[Interpreter.InterpreterTypes.Robot].ProgramStateChanged += new Interpreter.ProgramStateChangedEventHandler(OnProgramState1Changed);
+			robot.IOControl.SerialLoggingStateChanged += new EventHandler(OnSerialLoggingStateChanged);
+			// Called once by hand so the checkmark matches the current logging state before any
+			// change event arrives. Mode and program states get no such initial call, so their
+			// command groups keep their defaults until the first event.
+			OnSerialLoggingStateChanged(robot.IOControl, EventArgs.Empty);
+			robot.PowerManagement.StartTypeChanged += new EventHandler(OnStartTypeChanged);
+			OnStartTypeChanged(robot.PowerManagement, EventArgs.Empty);
+        }
+		
+		internal void Dispose()
+		{
+            // A new delegate over the same target and method removes the handler that was added,
+            // because delegate equality compares target and method.
+            robot.ModeOperationChanged -= new ModeOperationChangedEventHandler(OnModeOPChanged);
+            robot.Interpreters[Interpreter.InterpreterTypes.Submit].ProgramStateChanged -= new Interpreter.ProgramStateChangedEventHandler(OnProgramState0Changed);
+            robot.Interpreters[Interpreter.InterpreterTypes.Robot].ProgramStateChanged -= new Interpreter.ProgramStateChangedEventHandler(OnProgramState1Changed);
+            robot.IOControl.SerialLoggingStateChanged -= new EventHandler(OnSerialLoggingStateChanged);
+			robot.PowerManagement.StartTypeChanged -= new EventHandler(OnStartTypeChanged);
+		}
+		
+        void OnModeOPChanged(object sender, ModeOperationChangedEventArgs e)
+        {
+            // The submit, robot and I/O reconfiguration groups all read the mode, so every group
+            // is recomputed here, not only the mode-specific one.
+            currentModeOp = e.NewModeOp;
+
+            EnableRobotInterpreterMPs();
+            EnableSubmitInterpreterMPs();
+            EnableChangeModeMPs();
+            EnableIORecofigMPs();
+        }
+
+        void OnProgramState0Changed(object sender, BelneVel.KRCModel.Robot.Interpreter.ProgramStateChangedEventArgs e)
+        {
+            currentProState0 = e.NewProState;
+            EnableSubmitInterpreterMPs();
+        }
+
+        void OnProgramState1Changed(object sender, BelneVel.KRCModel.Robot.Interpreter.ProgramStateChangedEventArgs e)
+        {
+            currentProState1 = e.NewProState;
+            // The submit group does not read currentProState1, so it is recomputed here only as a
+            // refresh. The I/O group does depend on the robot interpreter being Aborted.
+            EnableSubmitInterpreterMPs();
+            EnableRobotInterpreterMPs();
+            EnableIORecofigMPs();
+        }
+
+		void OnSerialLoggingStateChanged(object sender, EventArgs ea)
+		{
+			// The sender is cast, not robot.IOControl read, so this handler needs the IIOControl
+			// as sender, as in the initial call in the constructor.
+			Robot.IOControl.IIOControl ioControl = (Robot.IOControl.IIOControl)sender;
+			CheckModulProc(KrcRobotLogic.ModulProcId.CommLogging, ioControl.SerialLoggingState);
+		}
+		
+		void OnStartTypeChanged(object sender, EventArgs ea)
+		{
+			// Only KRCException is caught, and it is only traced. In that case the start-up mode
+			// checkmark keeps its previous state.
+			try {
+				Robot.PowerManagement.PowerStartTypes startType = robot.PowerManagement.StartType;
+				// Checked means the next start is a cold start.
+				CheckModulProc(KrcRobotLogic.ModulProcId.ChangeStartUpMode, startType == Robot.PowerManagement.PowerStartTypes.Cold);
+			} catch (KRCException krcEx) {
+				if (TraceSwitches.General.TraceError) {
+					System.Diagnostics.Trace.Fail("OnStartTypeChanged  failed!", krcEx.Message);
+				}
+			}
+		}
+		
+        void EnableSubmitInterpreterMPs()
+        {
+            // True in every mode except AUT and EXT, so the submit commands can only be used in
+            // T1, T2 or an unset mode.
+            bool stateT1AndT2 = (currentModeOp != OperationModes.AUT) && (currentModeOp != OperationModes.EXT);
+            switch (currentProState0)
+            {
+                // In Pause, Stop is offered and Run is not. In Running, Resetting or Cancelling it
+                // is the reverse. The menu item ids follow this pairing, not their names.
+                case Interpreter.ProStates.Pause:
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitStop, stateT1AndT2);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitRun, false);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitCancel, stateT1AndT2);
+                    break;
+                case Interpreter.ProStates.Running:
+                case Interpreter.ProStates.Resetting:
+                case Interpreter.ProStates.Cancelling:
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitStop, false);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitRun, stateT1AndT2);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitCancel, stateT1AndT2);
+                    break;
+                // An aborted submit program can only be run again; there is nothing left to stop
+                // or cancel.
+                case Interpreter.ProStates.Aborted:
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitStop, false);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitRun, stateT1AndT2);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitCancel, false);
+                    break;
+                // Any other state, for example Off, disables all three submit commands.
+                default:
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitStop, false);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitRun, false);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitCancel, false);
+                    break;
+            }
+        }
+
+        void EnableRobotInterpreterMPs()
+        {
+            // Despite the name, this is true in every mode except EXT, including AUT.
+            bool stateT1 = currentModeOp != OperationModes.EXT;
+            switch (currentProState1)
+            {
+                case Interpreter.ProStates.Running:
+                case Interpreter.ProStates.Resetting:
+                case Interpreter.ProStates.Cancelling:
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterRobotCancel, stateT1);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterRobotReset, stateT1);
+                    break;
+                default:
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterRobotCancel, false);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterRobotReset, false);
+                    break;
+            }
+        }
+
+        void EnableChangeModeMPs()
+        {
+            // A mode not listed here leaves the power-save command in its previous enabled state.
+            switch (currentModeOp)
+            {
+                case OperationModes.AUT:
+                    EnableModulProc(KrcRobotLogic.ModulProcId.ChangePowerDownDelay, false);
+                    break;
+                case OperationModes.EXT:
+                    EnableModulProc(KrcRobotLogic.ModulProcId.ChangePowerDownDelay, false);
+                    break;
+                case OperationModes.T1:
+                case OperationModes.T2:
+                    EnableModulProc(KrcRobotLogic.ModulProcId.ChangePowerDownDelay, true);
+                    break;
+            }
+        }
+
+        void EnableIORecofigMPs()
+        {
+            // I/O reconfiguration is allowed only in a manual mode (T1 or T2) while the robot
+            // interpreter is Aborted.
+            bool enableIO = ((currentModeOp == OperationModes.T1) || (currentModeOp == OperationModes.T2)) && (currentProState1 == Interpreter.ProStates.Aborted);
+            EnableModulProc(KrcRobotLogic.ModulProcId.ReconfigIO, enableIO);
+        }
+
+        void EnableModulProc(KrcRobotLogic.ModulProcId ProcID, bool bEnable)
+        {
+			Commands.EnableModulProcEventArgs ea =  new BelneVel.KRCModel.Commands.EnableModulProcEventArgs(
+			                                                                               "KrcRobotLogic", (short)ProcID, bEnable);
+			krcModel.Commands.EnableModulProc(this, ea);
+		}
+		
+		void CheckModulProc(KrcRobotLogic.ModulProcId ProcID, bool bChecked)
+		{
+			Commands.CheckModulProcEventArgs ea =  new BelneVel.KRCModel.Commands.CheckModulProcEventArgs(
+			                                                                               "KrcRobotLogic", (short)ProcID,bChecked);
+			krcModel.Commands.CheckModulProc(this, ea);
+		}
+    }
+}
