@@ -108,18 +108,18 @@ namespace BelneVel.KrcRobotLogic
             bool stateT1AndT2 = (currentModeOp != OperationModes.AUT) && (currentModeOp != OperationModes.EXT);
             switch (currentProState0)
             {
-                // In Pause, Stop is offered and Run is not. In Running, Resetting or Cancelling it
-                // is the reverse. The menu item ids follow this pairing, not their names.
+                // In Pause, Run is offered and Stop is not. In Running, Resetting or Cancelling it
+                // is the reverse.
                 case Interpreter.ProStates.Pause:
-                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitStop, stateT1AndT2);
-                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitRun, false);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitStop, false);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitRun, stateT1AndT2);
                     EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitCancel, stateT1AndT2);
                     break;
                 case Interpreter.ProStates.Running:
                 case Interpreter.ProStates.Resetting:
                 case Interpreter.ProStates.Cancelling:
-                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitStop, false);
-                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitRun, stateT1AndT2);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitStop, stateT1AndT2);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitRun, false);
                     EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterSubmitCancel, stateT1AndT2);
                     break;
                 // An aborted submit program can only be run again; there is nothing left to stop

@@ -13,7 +13,6 @@ using BelneVel.KRCModel.Robot;
 using BelneVel.KRCModel.Robot.Variables;
 using BelneVel.KRCModel.LogBook;
 
-using BelneVel.KRCModel.Compatibility;
 using BelneVel.KRCModel.Robot.Interpreter;
 using BelneVel.KRCModel.Robot.PowerManagement;
 using Robot = BelneVel.KRCModel.Robot;
@@ -227,8 +226,7 @@ namespace BelneVel.KrcRobotLogic
                     robot.Interpreters.Run(path, "", true);
 					MessageHelper.WriteLog(LogMessages.LogSubStart);
                     break;
-                // A paused submit program is not restarted from here.
-                case ProStates.Pause:
+                case ProStates.Running:
                     break;
                 default:
                     submitInterpreter.Start();
@@ -256,6 +254,20 @@ namespace BelneVel.KrcRobotLogic
 		void SerialReset(object[] arguments)
 		{
 			robot.IOControl.SerialReset();
+		}
+		
+		void ReconfigIO(object[] arguments)
+		{
+			// The state message is shown while the controller reconfigures and removed in every case.
+			MessageData stateMessage = MessageHelper.SendState(Messages.IOReconfig);
+			try {
+				robot.IOControl.ReconfigIO();
+				MessageHelper.WriteLog(LogMessages.LogIOReconfig);
+			} catch (KRCException krcEx) {
+				krcModel.Messages.Add(MessageHelper.CreateQuitt(Messages.IOReconfigFailed, krcEx.Message));
+			} finally {
+				stateMessage.Remove();
+			}
 		}
 		
 		void ReconfigMotionDriver(object[] arguments)

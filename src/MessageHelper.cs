@@ -4,9 +4,7 @@ using BelneVel.PlugIn;
 using BelneVel.KRCModel;
 using BelneVel.KRCModel.Messages;
 using BelneVel.KRCModel.LogBook;
-using BelneVel.KRCModel.Security;
 using BelneVel.KRCModel.Commands;
-using BelneVel.KRCModel.Jog;
 
 namespace BelneVel.KrcRobotLogic
 {
