@@ -392,6 +392,10 @@ namespace BelneVel.KrcRobotLogic
 
         protected override void OnDisconnection()
         {
+			if (fileHandler != null) {
+				fileHandler.AfterMP -= new AfterMPEventHandler(OnAfterMP);
+			}
+			
 			if (commandStateManager != null) {
 				commandStateManager.Dispose();
 				commandStateManager = null;
