@@ -17,8 +17,8 @@ namespace BelneVel.KrcRobotLogic
 		IKRCModel krcModel;
 		IRobot robot;
         OperationModes currentModeOp;
-        BelneVel.KRCModel.Robot.Interpreter.ProStates currentProState0;
-        BelneVel.KRCModel.Robot.Interpreter.ProStates currentProState1;
+        Interpreter.ProStates currentSubmitProState;
+        Interpreter.ProStates currentRobotProState;
 		
 		internal CommandStateManager(IKRCModel krcModel, IRobot robot)
 		{
@@ -26,10 +26,8 @@ namespace BelneVel.KrcRobotLogic
 			this.robot = robot;
 			
             robot.ModeOperationChanged += new ModeOperationChangedEventHandler(OnModeOPChanged);
-			// The submit interpreter's state is cached as currentProState0 and the robot
-			// interpreter's as currentProState1.
-			robot.Interpreters[Interpreter.InterpreterTypes.Submit].ProgramStateChanged += new Interpreter.ProgramStateChangedEventHandler(OnProgramState0Changed);
-			robot.Interpreters[Interpreter.InterpreterTypes.Robot].ProgramStateChanged += new Interpreter.ProgramStateChangedEventHandler(OnProgramState1Changed);
+			robot.Interpreters[Interpreter.InterpreterTypes.Submit].ProgramStateChanged += new Interpreter.ProgramStateChangedEventHandler(OnSubmitProgramStateChanged);
+			robot.Interpreters[Interpreter.InterpreterTypes.Robot].ProgramStateChanged += new Interpreter.ProgramStateChangedEventHandler(OnRobotProgramStateChanged);
 			robot.IOControl.SerialLoggingStateChanged += new EventHandler(OnSerialLoggingStateChanged);
 			// Called once by hand so the checkmark matches the current logging state before any
 			// change event arrives. Mode and program states get no such initial call, so their
@@ -44,8 +42,8 @@ namespace BelneVel.KrcRobotLogic
             // A new delegate over the same target and method removes the handler that was added,
             // because delegate equality compares target and method.
             robot.ModeOperationChanged -= new ModeOperationChangedEventHandler(OnModeOPChanged);
-            robot.Interpreters[Interpreter.InterpreterTypes.Submit].ProgramStateChanged -= new Interpreter.ProgramStateChangedEventHandler(OnProgramState0Changed);
-            robot.Interpreters[Interpreter.InterpreterTypes.Robot].ProgramStateChanged -= new Interpreter.ProgramStateChangedEventHandler(OnProgramState1Changed);
+            robot.Interpreters[Interpreter.InterpreterTypes.Submit].ProgramStateChanged -= new Interpreter.ProgramStateChangedEventHandler(OnSubmitProgramStateChanged);
+            robot.Interpreters[Interpreter.InterpreterTypes.Robot].ProgramStateChanged -= new Interpreter.ProgramStateChangedEventHandler(OnRobotProgramStateChanged);
             robot.IOControl.SerialLoggingStateChanged -= new EventHandler(OnSerialLoggingStateChanged);
 			robot.PowerManagement.StartTypeChanged -= new EventHandler(OnStartTypeChanged);
 		}
@@ -59,23 +57,23 @@ namespace BelneVel.KrcRobotLogic
             EnableRobotInterpreterMPs();
             EnableSubmitInterpreterMPs();
             EnableChangeModeMPs();
-            EnableIORecofigMPs();
+            EnableIOReconfigMPs();
         }
 
-        void OnProgramState0Changed(object sender, BelneVel.KRCModel.Robot.Interpreter.ProgramStateChangedEventArgs e)
+        void OnSubmitProgramStateChanged(object sender, Interpreter.ProgramStateChangedEventArgs e)
         {
-            currentProState0 = e.NewProState;
+            currentSubmitProState = e.NewProState;
             EnableSubmitInterpreterMPs();
         }
 
-        void OnProgramState1Changed(object sender, BelneVel.KRCModel.Robot.Interpreter.ProgramStateChangedEventArgs e)
+        void OnRobotProgramStateChanged(object sender, Interpreter.ProgramStateChangedEventArgs e)
         {
-            currentProState1 = e.NewProState;
-            // The submit group does not read currentProState1, so it is recomputed here only as a
-            // refresh. The I/O group does depend on the robot interpreter being Aborted.
+            currentRobotProState = e.NewProState;
+            // The submit group does not read currentRobotProState, so it is recomputed here only
+            // as a refresh. The I/O group does depend on the robot interpreter being Aborted.
             EnableSubmitInterpreterMPs();
             EnableRobotInterpreterMPs();
-            EnableIORecofigMPs();
+            EnableIOReconfigMPs();
         }
 
 		void OnSerialLoggingStateChanged(object sender, EventArgs ea)
@@ -106,7 +104,7 @@ namespace BelneVel.KrcRobotLogic
             // True in every mode except AUT and EXT, so the submit commands can only be used in
             // T1, T2 or an unset mode.
             bool stateT1AndT2 = (currentModeOp != OperationModes.AUT) && (currentModeOp != OperationModes.EXT);
-            switch (currentProState0)
+            switch (currentSubmitProState)
             {
                 // In Pause, Run is offered and Stop is not. In Running, Resetting or Cancelling it
                 // is the reverse.
@@ -140,15 +138,15 @@ namespace BelneVel.KrcRobotLogic
 
         void EnableRobotInterpreterMPs()
         {
-            // Despite the name, this is true in every mode except EXT, including AUT.
-            bool stateT1 = currentModeOp != OperationModes.EXT;
-            switch (currentProState1)
+            // True in every mode except EXT, including AUT.
+            bool stateNotEXT = currentModeOp != OperationModes.EXT;
+            switch (currentRobotProState)
             {
                 case Interpreter.ProStates.Running:
                 case Interpreter.ProStates.Resetting:
                 case Interpreter.ProStates.Cancelling:
-                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterRobotCancel, stateT1);
-                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterRobotReset, stateT1);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterRobotCancel, stateNotEXT);
+                    EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterRobotReset, stateNotEXT);
                     break;
                 default:
                     EnableModulProc(KrcRobotLogic.ModulProcId.InterpreterRobotCancel, false);
@@ -175,11 +173,11 @@ namespace BelneVel.KrcRobotLogic
             }
         }
 
-        void EnableIORecofigMPs()
+        void EnableIOReconfigMPs()
         {
             // I/O reconfiguration is allowed only in a manual mode (T1 or T2) while the robot
             // interpreter is Aborted.
-            bool enableIO = ((currentModeOp == OperationModes.T1) || (currentModeOp == OperationModes.T2)) && (currentProState1 == Interpreter.ProStates.Aborted);
+            bool enableIO = ((currentModeOp == OperationModes.T1) || (currentModeOp == OperationModes.T2)) && (currentRobotProState == Interpreter.ProStates.Aborted);
             EnableModulProc(KrcRobotLogic.ModulProcId.ReconfigIO, enableIO);
         }
 

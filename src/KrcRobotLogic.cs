@@ -117,7 +117,7 @@ namespace BelneVel.KrcRobotLogic
 		IRobot robot;
 		
 		CommandStateManager commandStateManager;
-		VariableInfo motSopInfo;
+		VariableInfo motStopInfo;
 		DialogData motStopDialog;
 		
 		private delegate void AsyncCmdDelegate();
@@ -374,8 +374,8 @@ namespace BelneVel.KrcRobotLogic
 			
 			robot = (IRobot)((IServiceProvider)krcModel).GetService(typeof(IRobot));
 			
-			motSopInfo = robot.KRLVariables["$MOT_STOP"];
-			motSopInfo.Changed += new EventHandler(OnMotStopChanged);
+			motStopInfo = robot.KRLVariables["$MOT_STOP"];
+			motStopInfo.Changed += new EventHandler(OnMotStopChanged);
 			
 			// The robot must already be resolved here, because the manager subscribes to its
 			// events in its constructor.
@@ -401,9 +401,9 @@ namespace BelneVel.KrcRobotLogic
 				commandStateManager = null;
 			}
 				
-			if (motSopInfo != null) {
-				motSopInfo.Dispose();
-				motSopInfo = null;
+			if (motStopInfo != null) {
+				motStopInfo.Dispose();
+				motStopInfo = null;
 			}
 			
 			base.OnDisconnection();
@@ -440,7 +440,7 @@ namespace BelneVel.KrcRobotLogic
 		{
             // Only one dialog is shown for each motion stop. A second true value while the dialog
             // is open is ignored.
-            if (motSopInfo.ConvertToBoolean(false))
+            if (motStopInfo.ConvertToBoolean(false))
             {
                 if (motStopDialog != null)
                 {
@@ -486,7 +486,7 @@ namespace BelneVel.KrcRobotLogic
 								"OnAnswerMotStopDialog: " + DateTime.Now.ToLongTimeString(),
 								"KrcRobotLogic");
 					}
-					motSopInfo.RawValue = false;
+					motStopInfo.RawValue = false;
 					break;
 				default:
 					break;
