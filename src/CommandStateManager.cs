@@ -69,8 +69,8 @@ namespace BelneVel.KrcRobotLogic
         void OnRobotProgramStateChanged(object sender, Interpreter.ProgramStateChangedEventArgs e)
         {
             currentRobotProState = e.NewProState;
-            // The submit group does not read currentRobotProState, so it is recomputed here only
-            // as a refresh. The I/O group does depend on the robot interpreter being Aborted.
+            // The submit group does not read currentRobotProState, so it is recomputed here only as a
+            // refresh. The I/O group does depend on the robot interpreter being Aborted.
             EnableSubmitInterpreterMPs();
             EnableRobotInterpreterMPs();
             EnableIOReconfigMPs();
@@ -80,8 +80,7 @@ namespace BelneVel.KrcRobotLogic
 		{
 			// The sender is cast, not robot.IOControl read, so this handler needs the IIOControl
 			// as sender, as in the initial call in the constructor.
-			Robot.IOControl.IIOControl ioControl = (Robot.IOControl.IIOControl)sender;
-			CheckModulProc(KrcRobotLogic.ModulProcId.CommLogging, ioControl.SerialLoggingState);
+			CheckModulProc(KrcRobotLogic.ModulProcId.CommLogging, ((Robot.IOControl.IIOControl)sender).SerialLoggingState);
 		}
 		
 		void OnStartTypeChanged(object sender, EventArgs ea)
@@ -89,9 +88,8 @@ namespace BelneVel.KrcRobotLogic
 			// Only KRCException is caught, and it is only traced. In that case the start-up mode
 			// checkmark keeps its previous state.
 			try {
-				Robot.PowerManagement.PowerStartTypes startType = robot.PowerManagement.StartType;
 				// Checked means the next start is a cold start.
-				CheckModulProc(KrcRobotLogic.ModulProcId.ChangeStartUpMode, startType == Robot.PowerManagement.PowerStartTypes.Cold);
+				CheckModulProc(KrcRobotLogic.ModulProcId.ChangeStartUpMode, robot.PowerManagement.StartType == Robot.PowerManagement.PowerStartTypes.Cold);
 			} catch (KRCException krcEx) {
 				if (TraceSwitches.General.TraceError) {
 					System.Diagnostics.Trace.Fail("OnStartTypeChanged  failed!", krcEx.Message);
@@ -183,16 +181,12 @@ namespace BelneVel.KrcRobotLogic
 
         void EnableModulProc(KrcRobotLogic.ModulProcId ProcID, bool bEnable)
         {
-			Commands.EnableModulProcEventArgs ea =  new BelneVel.KRCModel.Commands.EnableModulProcEventArgs(
-			                                                                               "KrcRobotLogic", (short)ProcID, bEnable);
-			krcModel.Commands.EnableModulProc(this, ea);
+			krcModel.Commands.EnableModulProc(this, new Commands.EnableModulProcEventArgs("KrcRobotLogic", (short)ProcID, bEnable));
 		}
 		
 		void CheckModulProc(KrcRobotLogic.ModulProcId ProcID, bool bChecked)
 		{
-			Commands.CheckModulProcEventArgs ea =  new BelneVel.KRCModel.Commands.CheckModulProcEventArgs(
-			                                                                               "KrcRobotLogic", (short)ProcID,bChecked);
-			krcModel.Commands.CheckModulProc(this, ea);
+			krcModel.Commands.CheckModulProc(this, new Commands.CheckModulProcEventArgs("KrcRobotLogic", (short)ProcID,bChecked));
 		}
     }
 }

@@ -38,7 +38,7 @@ namespace BelneVel.KrcRobotLogic
 			/// <summary>
 			/// MP to stop running interpreter.
 			/// </summary>
-			InterpreterSubmitStop = (short)1,
+			InterpreterSubmitStop = 1,
 			
 			/// <summary>
 			/// MP to start interpreter if not running.
@@ -63,52 +63,52 @@ namespace BelneVel.KrcRobotLogic
 			/// <summary>
 			/// MP to toggle Cold/Reset Start.
 			/// </summary>
-			ChangeStartUpMode = (short)31,
+			ChangeStartUpMode = 31,
 			
 			/// <summary>
 			/// MP to toggle Power Save.
 			/// </summary>
-			ChangePowerDownDelay = (short)37,
+			ChangePowerDownDelay = 37,
 			
 			/// <summary>
 			/// MP to shut down KRC.
 			/// </summary>
-			ShutDown = (short)40,
+			ShutDown = 40,
 			
 			/// <summary>
 			/// MP to log active IO and RDC string.
 			/// </summary>
-			LogIOState = (short)65,
+			LogIOState = 65,
 			
 			/// <summary>
 			/// MP to start serial communication logging.
 			/// </summary>
-			CommLogging = (short)66,
+			CommLogging = 66,
 			
 			/// <summary>
 			/// MP to reset serial communication.
 			/// </summary>
-			SerialReset = (short)67,
+			SerialReset = 67,
 			
 			/// <summary>
 			/// MP to reconfigure active IOs.
 			/// </summary>
-			ReconfigIO = (short)68,
+			ReconfigIO = 68,
 			
 			/// <summary>
 			/// MP to configure motion driver.
 			/// </summary>
-			ReconfigMotionDriver = (short)69,
+			ReconfigMotionDriver = 69,
 			
 			/// <summary>
 			/// MP to reinit all file handler data.
 			/// </summary>
-			ReinitAll = (short)100,
+			ReinitAll = 100,
 
             /// <summary>
             /// MP to set a KRL variable
             /// </summary>
-            SetVariable = (short)165,
+            SetVariable = 165,
 			
 		}
 		
@@ -215,8 +215,7 @@ namespace BelneVel.KrcRobotLogic
         void InterpreterSubmitRun(object[] arguments)
         {
             IInterpreter submitInterpreter = robot.Interpreters[BelneVel.KRCModel.Robot.Interpreter.InterpreterTypes.Submit];
-            ProStates state = submitInterpreter.ProgramState;
-            switch (state)
+            switch (submitInterpreter.ProgramState)
             {
                 case ProStates.Aborted:
                 case ProStates.Off:
@@ -311,9 +310,8 @@ namespace BelneVel.KrcRobotLogic
 					bChecked = true;
 				}
 			}
-			Commands.CheckModulProcEventArgs checkEA =  new Commands.CheckModulProcEventArgs
-				("KrcRobotLogic", (short)ModulProcId.ChangePowerDownDelay,bChecked);
-			krcModel.Commands.CheckModulProc(this, checkEA);
+			krcModel.Commands.CheckModulProc(this, new Commands.CheckModulProcEventArgs
+				("KrcRobotLogic", (short)ModulProcId.ChangePowerDownDelay,bChecked));
 		}
 		
 		void ShutDown(object[] arguments)
@@ -433,7 +431,7 @@ namespace BelneVel.KrcRobotLogic
 			ReconfigIO(new object[0]);
             krcModel.UserText.RefreshConfDB();
 			// Asks the INLINEFORM plug-in to run its command 3000.
-			krcModel.Commands.Invoke(new ModulProcIdentifyer("INLINEFORM", (short)3000, ""));
+			krcModel.Commands.Invoke(new ModulProcIdentifyer("INLINEFORM", 3000, ""));
 		}
 		
 		void OnMotStopChanged(object sender, EventArgs ea)
